@@ -46,7 +46,7 @@ namespace AutoUpdate.Common
             string[] files = Directory.GetFiles(sourcePath); //得到原文件根目录下的所有文件
             foreach (string file in files)
             {
-                string[] name = file.Split('\\');
+                string[] name = file.Split('\\', '/');
                 File.Copy(file, objPath + "\\" + name[name.Length - 1], true);
             }
 
@@ -54,7 +54,7 @@ namespace AutoUpdate.Common
             string[] dirs = Directory.GetDirectories(sourcePath); //得到原文件根目录下的所有文件夹
             foreach (string dir in dirs)
             {
-                string[] name = dir.Split('\\');
+                string[] name = dir.Split('\\', '/');
                 CopyFile(dir, objPath + "\\" + name[name.Length - 1]);
             }
         }

@@ -70,7 +70,7 @@ namespace AutoUpdate.Common
 
             folders = Directory.GetDirectories(folderToZip);
             foreach (string folder in folders)
-                if (!ZipDirectory(folder, zipStream, folderToZip))
+                if (!ZipDirectory(folder, zipStream, Path.Combine(parentFolderName, Path.GetFileName(folderToZip))))
                     return false;
             return result;
         }
