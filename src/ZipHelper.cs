@@ -275,6 +275,7 @@ namespace AutoUpdate.Common
                             else
                                 break;
                         }
+                        fs.Close();
                     }
                 }
             }
