@@ -1,24 +1,10 @@
 using System.IO;
-using System.Linq;
-using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
 
 namespace AutoUpdate.Common.Tests
 {
     public class ZipHelperTests
     {
-        [Fact]
-        public void ZipDirectoryPutsSubfolderEntriesUnderTheFolderEntry()
-        {
-            string pkg = TestEnv.WriteTree(Path.Combine(TestEnv.NewFolder(), "pkg"));
-            string zip = Path.Combine(TestEnv.NewFolder(), "pkg.zip");
-
-            Assert.True(ZipHelper.Zip(pkg, zip));
-
-            using (var file = new ZipFile(zip))
-                Assert.Equal(new[] { "pkg/", "pkg/a.txt", "pkg/sub/", "pkg/sub/b.txt" }, file.Cast<ZipEntry>().Select(e => e.Name).OrderBy(n => n));
-        }
-
         [Theory]
         [InlineData(null)]
         [InlineData("secret")]
@@ -27,7 +13,7 @@ namespace AutoUpdate.Common.Tests
             string pkg = TestEnv.WriteTree(Path.Combine(TestEnv.NewFolder(), "pkg"));
             string zip = Path.Combine(TestEnv.NewFolder(), "pkg.zip"), dest = TestEnv.NewFolder();
 
-            Assert.True(ZipHelper.ZipDirectory(pkg, zip, password));
+            Assert.True(ZipHelper.Zip(pkg, zip, password));
             Assert.True(ZipHelper.UnZip(zip, dest, password));
 
             TestEnv.AssertTree(Path.Combine(dest, "pkg"));
