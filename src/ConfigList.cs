@@ -192,7 +192,7 @@ namespace AutoUpdate.Common
         public void SetNodeValue(string xPath, string value)
         {
             XmlNode node = this.SelectSingleNode(xPath);
-            node.InnerXml = value;
+            node.InnerText = value;
         }
 
         public XmlNodeList GetNodeList(string xPath)

@@ -15,10 +15,10 @@ namespace AutoUpdate.Common.Tests
             {
                 RootPath = "pkg",
                 MainApp = "Main.exe",
-                ReleaseUrl = "http://127.0.0.1/update/",
+                ReleaseUrl = "http://127.0.0.1/update/?v=2&lang=zh",
                 ReleaseDate = "2026-12-14",
                 ReleaseVersion = "V2",
-                UpdateDescription = "修复",
+                UpdateDescription = "修复 <1> & <2>",
                 UpdateFiles = new List<UpdateFile> { new UpdateFile("a.zip", 3), new UpdateFile("b.zip", 1) }
             };
             config.Save(path);
@@ -27,10 +27,10 @@ namespace AutoUpdate.Common.Tests
             xml.Load(path);
             Assert.Equal("pkg", xml.SelectSingleNode("AutoUpdater/RootPath").InnerText);
             Assert.Equal("Main.exe", xml.SelectSingleNode("AutoUpdater/MainApp").InnerText);
-            Assert.Equal("http://127.0.0.1/update/", xml.SelectSingleNode("AutoUpdater/ReleaseURL").InnerText);
+            Assert.Equal("http://127.0.0.1/update/?v=2&lang=zh", xml.SelectSingleNode("AutoUpdater/ReleaseURL").InnerText);
             Assert.Equal("2026-12-14", xml.SelectSingleNode("AutoUpdater/ReleaseDate").InnerText);
             Assert.Equal("V2", xml.SelectSingleNode("AutoUpdater/ReleaseVersion").InnerText);
-            Assert.Equal("修复", xml.SelectSingleNode("AutoUpdater/UpdateDescription").InnerText);
+            Assert.Equal("修复 <1> & <2>", xml.SelectSingleNode("AutoUpdater/UpdateDescription").InnerText);
             XmlNodeList files = xml.SelectNodes("AutoUpdater/UpdateFileList/File");
             Assert.Equal(2, files.Count);
             Assert.Equal("b.zip", files[1].Attributes["name"].Value);
