@@ -64,7 +64,8 @@ namespace AutoUpdate.Common
         /// </summary>
         /// <param name="srcPath">源路径</param>
         /// <param name="destPath">目标路径</param>
-        public static void CopyDirectory(string srcPath, string destPath)
+        /// <returns>true 成功 false 失败</returns>
+        public static bool CopyDirectory(string srcPath, string destPath)
         {
             try
             {
@@ -78,7 +79,8 @@ namespace AutoUpdate.Common
                         {
                             Directory.CreateDirectory(destPath + "\\" + fsinfo.Name);   //目标目录下不存在此文件夹即创建子文件夹
                         }
-                        CopyDirectory(fsinfo.FullName, destPath + "\\" + fsinfo.Name);   //递归调用复制子文件夹
+                        if (!CopyDirectory(fsinfo.FullName, destPath + "\\" + fsinfo.Name))   //递归调用复制子文件夹
+                            return false;
                     }
                     else
                     {
@@ -89,7 +91,9 @@ namespace AutoUpdate.Common
             catch (Exception ex)
             {
                 MessageBox.Show("CopyDirectory方法异常:" + ex.Message);
+                return false;
             }
+            return true;
         }
 
         /// <summary>
@@ -99,8 +103,8 @@ namespace AutoUpdate.Common
         /// <param name="destPath">目标路径</param>
         public static void MoveFolder(string sourcePath, string destPath)
         {
-            CopyDirectory(sourcePath, destPath);//让文件夹下文所有文件(包括文件夹）复制到目标目录下
-            DeleteDir(sourcePath);//删除资源文件夹
+            if (CopyDirectory(sourcePath, destPath))//让文件夹下文所有文件(包括文件夹）复制到目标目录下
+                DeleteDir(sourcePath);//删除资源文件夹
         }
 
         /// <summary>

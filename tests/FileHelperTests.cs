@@ -29,6 +29,13 @@ namespace AutoUpdate.Common.Tests
 
             TestEnv.AssertTree(dest);
             Assert.False(Directory.Exists(src));
+
+            // 复制失败时保留源文件夹
+            src = TestEnv.WriteTree(TestEnv.NewFolder());
+            dest = TestEnv.NewFolder();
+            File.WriteAllText(Path.Combine(dest, "sub"), "");
+            Assert.Single(TestEnv.CloseMessageBoxes(() => FileHelper.MoveFolder(src, dest)));
+            TestEnv.AssertTree(src);
         }
 
         [Fact]
