@@ -126,7 +126,7 @@ namespace AutoUpdate.Common
                         }
                         if (recurse && !isFile)
                         {
-                            retVal.AddRange(GetFiles(f, regexPattern, true));
+                            retVal.AddRange(GetFiles(f, regexPattern, true, throwEx));
                         }
                     }
                     catch
