@@ -92,9 +92,15 @@ namespace AutoUpdate.Common
             zipStream.SetLevel(6);
             if (!string.IsNullOrEmpty(password))
                 zipStream.Password = password;
-            result = ZipDirectory(folderToZip, zipStream, "");
-            zipStream.Finish();
-            zipStream.Close();
+            try
+            {
+                result = ZipDirectory(folderToZip, zipStream, "");
+                zipStream.Finish();
+            }
+            finally
+            {
+                zipStream.Close();
+            }
 
             return result;
         }
@@ -322,10 +328,12 @@ namespace AutoUpdate.Common
         /// </summary>
         public static bool UnZipFile(string targetFile, string desDir)
         {
+            ZipInputStream s = null;
+            FileStream streamWriter = null;
             try
             {
                 //读取压缩文件(zip文件)，准备解压缩
-                ZipInputStream s = new ZipInputStream(File.OpenRead(targetFile.Trim()));
+                s = new ZipInputStream(File.OpenRead(targetFile.Trim()));
                 ZipEntry theEntry;
                 string rootDir = desDir;//当前解压到的目录
                 string rootFile = " ";//根目录下的第一级子文件夹的名称
@@ -377,7 +385,7 @@ namespace AutoUpdate.Common
                         {
                             continue;
                         }
-                        FileStream streamWriter = File.Create(targetPath);
+                        streamWriter = File.Create(targetPath);
                         int size = 2048;
                         byte[] data = new byte[2048];
                         while (true)
@@ -395,12 +403,18 @@ namespace AutoUpdate.Common
                         streamWriter.Close();
                     }
                 }
-                s.Close();
                 return true;
             }
             catch (Exception)
             {
                 return false;
+            }
+            finally
+            {
+                if (streamWriter != null)
+                    streamWriter.Close();
+                if (s != null)
+                    s.Close();
             }
         }
 
