@@ -109,8 +109,10 @@ namespace AutoUpdate.Common
         /// <param name="tempFolder">本地临时文件夹</param>
         /// <param name="serverFolder">服务器文件夹</param>
         /// <param name="fileName">文件名</param>
-        public static void DownloadFile(string tempFolder, string serverFolder, string fileName)
+        /// <returns>true 成功 false 失败</returns>
+        public static bool DownloadFile(string tempFolder, string serverFolder, string fileName)
         {
+            bool status = true;
             FileStream fs = null;
             Stream stream = null;
             string serverFilePath = Path.Combine(serverFolder, fileName);//服务器文件地址
@@ -118,7 +120,7 @@ namespace AutoUpdate.Common
             if (!IsConnectedInternet())
             {
                 MessageBox.Show("网络连接中断，请检查网络是否连接", "提示", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                return;
+                return false;
             }
             try
             {
@@ -142,6 +144,7 @@ namespace AutoUpdate.Common
             }
             catch (Exception ex)
             {
+                status = false;
                 MessageBox.Show(string.Format("文件：{0} 下载异常,异常信息:{1}", fileName, ex.Message), "异常提示");
             }
             finally
@@ -157,6 +160,7 @@ namespace AutoUpdate.Common
                     fs.Dispose();
                 }
             }
+            return status;
         }
 
         /// <summary>
