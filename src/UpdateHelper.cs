@@ -100,7 +100,7 @@ namespace AutoUpdate.Common
         {
             Process p = new Process();
             p.StartInfo.FileName = mainAppExePath;
-            bool status = p.Start();//启动程序
+            p.Start();//启动程序
         }
 
         /// <summary>
@@ -129,7 +129,7 @@ namespace AutoUpdate.Common
                     File.Delete(clientFilePath);
                 }
                 fs = new FileStream(clientFilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);//下载后保存到本地临时文件夹
-                HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(serverFilePath) as HttpWebRequest;//要下载的文件的目录路径
+                HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(serverFilePath);//要下载的文件的目录路径
                 httpWebRequest.CookieContainer = new CookieContainer();
                 HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();  //向服务器请求文件目录内容                      
                 stream = httpWebResponse.GetResponseStream();     //读文件        
@@ -189,8 +189,8 @@ namespace AutoUpdate.Common
                 clientFilePath = Path.Combine(tempFolder, file.FileName);//本地临时文件地址
                 try
                 {
-                    HttpWebRequest myhept = (HttpWebRequest)WebRequest.Create(serverFilePath);  //要下载的文件的目录路径                
-                    HttpWebResponse httpWebResponse = myhept.GetResponse() as HttpWebResponse;  //向服务器请求文件目录内容                      
+                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(serverFilePath);  //要下载的文件的目录路径                
+                    HttpWebResponse httpWebResponse = httpWebRequest.GetResponse() as HttpWebResponse;  //向服务器请求文件目录内容                      
                     stream = httpWebResponse.GetResponseStream();     //读文件              
                     fs = new FileStream(clientFilePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);//保存到本地临时文件夹
                     lblFilename.Text = string.Format("{0}:{1}", "正在下载", file.FileName);//下载文件名                
@@ -201,9 +201,9 @@ namespace AutoUpdate.Common
                     {
                         fs.Write(buffer, 0, readLeng);//写入文件流
                         tempSize += readLeng;
-                        float mb = tempSize / 1024f;
-                        float rate = mb / totalsize * 100f;
-                        pbDownload.Value = Convert.ToInt32(mb);
+                        float kb = tempSize / 1024f;
+                        float rate = kb / totalsize * 100f;
+                        pbDownload.Value = Convert.ToInt32(kb);
                         lblProcess.Text = string.Format("已下载：{0}", rate.ToString());//已下载百分比 
                         readLeng = stream.Read(buffer, 0, buffer.Length);
                         Application.DoEvents();
@@ -247,9 +247,9 @@ namespace AutoUpdate.Common
                 HttpWebRequest httpReq = (HttpWebRequest)WebRequest.CreateDefault(new Uri(fileUrl));
                 httpReq.Method = "HEAD";
                 httpReq.Timeout = 1000;//1s
-                using (HttpWebResponse hes = (HttpWebResponse)httpReq.GetResponse())
+                using (HttpWebResponse httpRes = (HttpWebResponse)httpReq.GetResponse())
                 {
-                    return (hes.StatusCode == HttpStatusCode.OK);
+                    return (httpRes.StatusCode == HttpStatusCode.OK);
                 }
             }
             catch
@@ -282,8 +282,7 @@ namespace AutoUpdate.Common
             {
                 if (fsinfo.FullName.Contains(".zip"))
                 {
-                    bool status = ZipHelper.UnZipFile(fsinfo.FullName, folderPath);
-                    if (status)//解压成功后删除该压缩包
+                    if (ZipHelper.UnZipFile(fsinfo.FullName, folderPath))//解压成功后删除该压缩包
                     {
                         File.Delete(fsinfo.FullName);
                     }
