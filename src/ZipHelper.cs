@@ -110,8 +110,7 @@ namespace AutoUpdate.Common
         /// </summary>
         public static bool ZipDirectory(string folderToZip, string zipedFile)
         {
-            bool result = ZipDirectory(folderToZip, zipedFile, null);
-            return result;
+            return ZipDirectory(folderToZip, zipedFile, null);
         }
 
         /// <summary>
@@ -187,8 +186,7 @@ namespace AutoUpdate.Common
         /// </summary>
         public static bool ZipFile(string fileToZip, string zipedFile)
         {
-            bool result = ZipFile(fileToZip, zipedFile, null);
-            return result;
+            return ZipFile(fileToZip, zipedFile, null);
         }
 
         /// <summary>
@@ -213,8 +211,7 @@ namespace AutoUpdate.Common
         /// </summary>
         public static bool Zip(string fileToZip, string zipedFile)
         {
-            bool result = Zip(fileToZip, zipedFile, null);
-            return result;
+            return Zip(fileToZip, zipedFile, null);
         }
 
         #endregion
@@ -317,8 +314,7 @@ namespace AutoUpdate.Common
         /// </summary>
         public static bool UnZip(string fileToUnZip, string zipedFolder)
         {
-            bool result = UnZip(fileToUnZip, zipedFolder, null);
-            return result;
+            return UnZip(fileToUnZip, zipedFolder, null);
         }
 
         #endregion
@@ -336,14 +332,14 @@ namespace AutoUpdate.Common
                 s = new ZipInputStream(File.OpenRead(targetFile.Trim()));
                 ZipEntry theEntry;
                 string rootDir = desDir;//当前解压到的目录
-                string rootFile = " ";//根目录下的第一级子文件夹的名称
+                string rootFolder = " ";//根目录下的第一级子文件夹的名称
                 //获取根目录下的第一级子文件夹的名称
                 while ((theEntry = s.GetNextEntry()) != null)
                 {
-                    rootFile = Path.GetDirectoryName(theEntry.Name);
-                    if (rootFile.IndexOf("\\") >= 0)
+                    rootFolder = Path.GetDirectoryName(theEntry.Name);
+                    if (rootFolder.IndexOf("\\") >= 0)
                     {
-                        rootFile = rootFile.Substring(0, rootFile.IndexOf("\\") + 1);
+                        rootFolder = rootFolder.Substring(0, rootFolder.IndexOf("\\") + 1);
                     }
                     string dir = Path.GetDirectoryName(theEntry.Name); //获得单个实体的目录(子目录名/或者空)
                     string fileName = Path.GetFileName(theEntry.Name); //文件名/或者空(如果存在子目录)
@@ -371,9 +367,9 @@ namespace AutoUpdate.Common
                             rootDir = desDir + "\\" + dir;
                         }
                     }
-                    if (dir == rootFile)
+                    if (dir == rootFolder)
                     {
-                        rootDir = desDir + "\\" + rootFile;
+                        rootDir = desDir + "\\" + rootFolder;
                     }
 
                     //以下为解压缩zip文件的基本步骤
@@ -387,7 +383,7 @@ namespace AutoUpdate.Common
                         }
                         streamWriter = File.Create(targetPath);
                         int size = 2048;
-                        byte[] data = new byte[2048];
+                        byte[] data = new byte[size];
                         while (true)
                         {
                             size = s.Read(data, 0, data.Length);
