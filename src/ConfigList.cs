@@ -134,10 +134,10 @@ namespace AutoUpdate.Common
                 XmlElement element = CreateElement("File");
                 XmlAttribute nameAttr = CreateAttribute("name");
                 nameAttr.Value = file.FileName;
-                XmlAttribute statusAttr = CreateAttribute("size");
-                statusAttr.Value = file.FileSize.ToString();
+                XmlAttribute sizeAttr = CreateAttribute("size");
+                sizeAttr.Value = file.FileSize.ToString();
                 element.Attributes.Append(nameAttr);
-                element.Attributes.Append(statusAttr);
+                element.Attributes.Append(sizeAttr);
                 fileNode.AppendChild(element);
             }
         }
@@ -179,8 +179,7 @@ namespace AutoUpdate.Common
 
         public XmlNode FindNode(string xPath)
         {
-            XmlNode node = this.SelectSingleNode(xPath);
-            return node;
+            return this.SelectSingleNode(xPath);
         }
 
         public string GetNodeValue(string xPath)
@@ -197,8 +196,7 @@ namespace AutoUpdate.Common
 
         public XmlNodeList GetNodeList(string xPath)
         {
-            XmlNodeList fileList = this.SelectSingleNode(xPath).ChildNodes;
-            return fileList;
+            return this.SelectSingleNode(xPath).ChildNodes;
         }
         #endregion
     }
