@@ -16,7 +16,7 @@ namespace AutoUpdate.Common
         /// 创建目录
         /// </summary>
         /// <param name="path">目录的绝对路径</param>
-        private static void CreateDirtory(string path)
+        private static void CreateDirectory(string path)
         {
             if (!File.Exists(path))
             {
